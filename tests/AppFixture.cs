@@ -42,11 +42,19 @@ namespace BriveVio.Tests
         {
             new Config { RoomId = Room, AccessCode = Key, RelayUrl = RelayUrl }.Save();
             var started = new ManualResetEventSlim();
-            UiThread = new Thread(() => { App = new TrayApplicationContext(); started.Set(); Application.Run(App); });
+            Exception failed = null;
+            UiThread = new Thread(() =>
+            {
+                try { App = new TrayApplicationContext(); }
+                catch (Exception e) { failed = e; }
+                started.Set();
+                if (App != null) Application.Run(App);
+            });
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.IsBackground = true;
             UiThread.Start();
             started.Wait();
+            if (failed != null) throw failed;
             Hub = Field<QuickDropHubForm>(App, "hubForm");
             Service = Field<WebSocketService>(App, "wsService");
             Mesh = Field<CKFlowUdpMesh>(App, "flowMesh");
