@@ -37,6 +37,7 @@ namespace BriveVio.Tests
         public readonly WebSocketService Peer = new WebSocketService();
         public readonly BlockingCollection<string> PeerClips = new BlockingCollection<string>();
         public readonly BlockingCollection<string> PeerFiles = new BlockingCollection<string>();
+        public volatile int PeerDevices;
 
         public AppFixture()
         {
@@ -63,6 +64,7 @@ namespace BriveVio.Tests
 
             Peer.OnClipReceived += (text, sender) => PeerClips.Add(text);
             Peer.OnFileReceived += (path, name, sender, mime) => PeerFiles.Add(path);
+            Peer.OnPeersCountChanged += (count) => PeerDevices = count;
             Peer.Connect(Room, Key, RelayUrl);
             WaitFor(() => Peer.IsConnected && Service.IsConnected);
         }

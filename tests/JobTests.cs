@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -58,6 +59,11 @@ namespace BriveVio.Tests
             }
             Assert.Equal("\"" + typeof(TrayApplicationContext).Assembly.Location + "\"", RunEntry());
             AppFixture.WaitFor(() => f.Status("lblStatus").Contains("Connected • Room: ROOM-B"));
+            AppFixture.WaitFor(() => f.PeerDevices == 1);
+            string elsewhere = Unique("other-room");
+            f.Peer.PushClip(elsewhere);
+            Thread.Sleep(2000);
+            Assert.DoesNotContain(f.History(), h => h.Content == elsewhere);
 
             f.OnUi(() => f.Hub.BeginInvoke(new Action(() => f.MenuItem("Settings").PerformClick())));
             SettingsDialog dialog = f.WaitForSettings();
@@ -67,7 +73,7 @@ namespace BriveVio.Tests
 
             SaveSettings(AppFixture.Room, false);
             Assert.Null(RunEntry());
-            AppFixture.WaitFor(() => f.Service.IsConnected && f.Status("lblStatus").Contains("Room: ROOM-A"));
+            AppFixture.WaitFor(() => f.Service.IsConnected && f.Status("lblStatus").Contains("Room: ROOM-A") && f.PeerDevices == 2);
         }
 
         private void SaveSettings(string room, bool autoStart)
