@@ -23,16 +23,16 @@ namespace BriveVio
 
         public TrayApplicationContext()
         {
-            config = Config.Load();
-            clipboardListener = new ClipboardListener();
-            wsService = new WebSocketService();
-            flowMesh = new CKFlowUdpMesh();
-            hubForm = new QuickDropHubForm(wsService, config, OpenSettings);
+            this.config = Config.Load();
+            this.clipboardListener = new ClipboardListener();
+            this.wsService = new WebSocketService();
+            this.flowMesh = new CKFlowUdpMesh();
+            this.hubForm = new QuickDropHubForm(wsService, config, OpenSettings);
             // The hub's handlers BeginInvoke from the services' threads, so its handle must exist
             // before the first connection event, even while the hub has never been shown.
             IntPtr hubHandle = hubForm.Handle;
 
-            pauseItem = new ToolStripMenuItem("Pause Sync", null, (s, e) => TogglePause());
+            this.pauseItem = new ToolStripMenuItem("Pause Sync", null, (s, e) => TogglePause());
             pauseItem.Checked = config.PauseSync;
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Open QuickDrop Hub", null, (s, e) => ShowHub());
@@ -41,7 +41,7 @@ namespace BriveVio
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit", null, (s, e) => ExitApplication());
 
-            trayIcon = new NotifyIcon()
+            this.trayIcon = new NotifyIcon()
             {
                 Icon = QuickDropHubForm.GetAppIcon(),
                 ContextMenuStrip = menu,
