@@ -65,8 +65,7 @@ namespace BriveVio.Tests
             Thread.Sleep(2000);
             Assert.DoesNotContain(f.History(), h => h.Content == elsewhere);
 
-            f.OnUi(() => f.Hub.BeginInvoke(new Action(() => f.MenuItem("Settings").PerformClick())));
-            SettingsDialog dialog = f.WaitForSettings();
+            SettingsDialog dialog = OpenSettingsFromTray();
             f.OnUi(() => AppFixture.Field<TextBox>(dialog, "txtRoomId").Text = "ROOM-C");
             f.Press(dialog, "btnCancel");
             Assert.Equal("ROOM-B", f.Config.RoomId);
@@ -76,10 +75,16 @@ namespace BriveVio.Tests
             AppFixture.WaitFor(() => f.Service.IsConnected && f.Status("lblStatus").Contains("Room: ROOM-A") && f.PeerDevices == 2);
         }
 
+        /// <summary>The dialog is modal, so the click is posted to the UI thread, not waited for.</summary>
+        private SettingsDialog OpenSettingsFromTray()
+        {
+            f.Hub.BeginInvoke(new Action(() => f.MenuItem("Settings").PerformClick()));
+            return f.WaitForSettings();
+        }
+
         private void SaveSettings(string room, bool autoStart)
         {
-            f.OnUi(() => f.Hub.BeginInvoke(new Action(() => f.MenuItem("Settings").PerformClick())));
-            SettingsDialog dialog = f.WaitForSettings();
+            SettingsDialog dialog = OpenSettingsFromTray();
             f.OnUi(() =>
             {
                 AppFixture.Field<TextBox>(dialog, "txtRoomId").Text = room;
