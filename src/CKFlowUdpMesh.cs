@@ -165,7 +165,7 @@ namespace BriveVio
                             _peers[packet.MachineName] = peer;
                             isNew = true;
                         }
-                        peer.EndPoint = remoteEp;
+                        peer.EndPoint = new IPEndPoint(remoteEp.Address, FLOW_PORT);
                         if (packet.ScreenWidth > 0) peer.ScreenWidth = packet.ScreenWidth;
                         if (packet.ScreenHeight > 0) peer.ScreenHeight = packet.ScreenHeight;
                         peer.LastSeen = DateTime.UtcNow;

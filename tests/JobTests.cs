@@ -229,8 +229,13 @@ namespace BriveVio.Tests
         [Fact]
         public async Task MeshFindsAPeerByHeartbeatSendsToItAndDropsItWhenSilent()
         {
-            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            // A peer as a mesh is: heartbeats from an unbound sender, a listener on FLOW_PORT at its own address.
+            var peerAddress = IPAddress.Parse("127.0.0.2");
+            using (var peer = new UdpClient(new IPEndPoint(peerAddress, 0)))
+            using (var peerListener = new UdpClient())
             {
+                peerListener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                peerListener.Client.Bind(new IPEndPoint(peerAddress, CKFlowUdpMesh.FLOW_PORT));
                 var mesh = new IPEndPoint(IPAddress.Loopback, CKFlowUdpMesh.FLOW_PORT);
                 foreach (string name in new[] { Environment.MachineName, "PEER-PC" })
                 {
@@ -243,7 +248,7 @@ namespace BriveVio.Tests
                 AppFixture.WaitFor(() => f.OnUi(() => f.TrayIcon.Text).Contains("1 LAN"));
 
                 f.Mesh.SendPacketTo("PEER-PC", new FlowPacket { Type = FlowPacketType.KeyPress, VkCode = 65 });
-                Task<UdpReceiveResult> receive = peer.ReceiveAsync();
+                Task<UdpReceiveResult> receive = peerListener.ReceiveAsync();
                 Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(5000)));
                 Assert.Equal(65, FlowPacket.Deserialize((await receive).Buffer).VkCode);
 
