@@ -168,8 +168,10 @@ namespace BriveVio.Tests
         [Fact]
         public async Task FileFromTheRoomIsSavedAndListed()
         {
+            // Just under the hub's 15 MB limit: the whole envelope must cross the relay intact.
             string path = Path.Combine(Path.GetTempPath(), Unique("photo") + ".png");
-            byte[] bytes = Guid.NewGuid().ToByteArray();
+            byte[] bytes = new byte[15000000];
+            new Random().NextBytes(bytes);
             File.WriteAllBytes(path, bytes);
             Assert.True(await f.Peer.PushFile(path));
             string saved = Path.Combine(AppFixture.ReceivedDir, Path.GetFileName(path));

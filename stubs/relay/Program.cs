@@ -4,6 +4,8 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var app = WebApplication.CreateBuilder(args).Build();
@@ -93,13 +95,15 @@ static async Task<string> ReceiveMessage(WebSocket socket)
 
 class Member(WebSocket socket)
 {
+    // JSON as browsers write it: "+" of the base64 ciphertext stays "+", not "\u002B".
+    private static readonly JsonSerializerOptions Unescaped = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
     public string RoomId { get; set; }
     public JsonNode Device { get; set; }
 
     public async Task Send(JsonObject packet)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(packet.ToJsonString());
+        byte[] bytes = Encoding.UTF8.GetBytes(packet.ToJsonString(Unescaped));
         await sendLock.WaitAsync();
         try
         {
