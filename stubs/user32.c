@@ -90,9 +90,12 @@ int PostMessageA(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
     return ok;
 }
 
+/* Windows posts one WM_CLIPBOARDUPDATE per change; X reports a change to no owner, and the same
+ * change (same selection timestamp) again each time the owner sets the selection again. */
 static void *watch_clipboard(void *arg)
 {
     int event_base, error_base, i;
+    Time last_change = CurrentTime;
     XFixesQueryExtension(watch_display, &event_base, &error_base);
     XFixesSelectSelectionInput(watch_display, DefaultRootWindow(watch_display),
         XInternAtom(watch_display, "CLIPBOARD", False), XFixesSetSelectionOwnerNotifyMask);
@@ -101,6 +104,9 @@ static void *watch_clipboard(void *arg)
         XEvent ev;
         XNextEvent(watch_display, &ev);
         if (ev.type != event_base + XFixesSelectionNotify) continue;
+        XFixesSelectionNotifyEvent *notify = (XFixesSelectionNotifyEvent *)&ev;
+        if (notify->owner == None || notify->selection_timestamp == last_change) continue;
+        last_change = notify->selection_timestamp;
         pthread_mutex_lock(&listener_lock);
         for (i = 0; i < listener_count; i++) post(watch_display, listeners[i], WM_CLIPBOARDUPDATE, 0, 0);
         XFlush(watch_display);

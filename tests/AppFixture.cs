@@ -181,12 +181,17 @@ namespace BriveVio.Tests
     [CollectionDefinition("App")]
     public class AppCollection : ICollectionFixture<AppFixture> { }
 
-    /// <summary>Runs the Exit test after the others, since it ends the program.</summary>
-    public class ExitLast : ITestCaseOrderer
+    /// <summary>
+    /// Runs the job tests in the order they are written: the History test's own copy to the
+    /// clipboard after the clipboard tests (once the UI thread has set it, Mono's clipboard may
+    /// not read later changes from the listener's thread), and Exit, which ends the program, last.
+    /// </summary>
+    public class InDeclarationOrder : ITestCaseOrderer
     {
         public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
         {
-            return testCases.OrderBy(c => c.TestMethod.Method.Name == "ExitFromTheTrayMenuStopsEverything");
+            List<string> declared = typeof(JobTests).GetMethods().Select(m => m.Name).ToList();
+            return testCases.OrderBy(c => declared.IndexOf(c.TestMethod.Method.Name));
         }
     }
 }

@@ -13,7 +13,7 @@ namespace BriveVio.Tests
 {
     /// <summary>One test a job of the program, through the running tray application.</summary>
     [Collection("App")]
-    [TestCaseOrderer("BriveVio.Tests.ExitLast", "BriveVio.Tests")]
+    [TestCaseOrderer("BriveVio.Tests.InDeclarationOrder", "BriveVio.Tests")]
     public class JobTests
     {
         private readonly AppFixture f;
@@ -198,17 +198,34 @@ namespace BriveVio.Tests
         }
 
         [Fact]
-        public void HistoryDoubleClickRevealsAFileAndClearEmptiesIt()
+        public void HistoryDoubleClickRevealsAFileCopiesTextAndClearEmptiesIt()
         {
             string path = Path.Combine(Path.GetTempPath(), Unique("reveal") + ".txt");
             File.WriteAllText(path, "x");
             ListView list = AppFixture.Field<ListView>(f.Hub, "historyList");
-            f.ExpectExplorer(() =>
+            Action doubleClickTopRow = () =>
             {
-                f.Hub.AddHistoryItem("file", path, Path.GetFileName(path), "This PC");
                 list.Items[0].Selected = true;
                 typeof(Control).GetMethod("OnDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(list, new object[] { EventArgs.Empty });
+            };
+            f.ExpectExplorer(() =>
+            {
+                f.MenuItem("Open QuickDrop Hub").PerformClick();
+                f.Hub.AddHistoryItem("file", path, Path.GetFileName(path), "This PC");
+                doubleClickTopRow();
             }, "explorer.exe: select " + path);
+
+            // A text row goes to the clipboard, then a modal "Copied to clipboard!" box, read for a second.
+            string text = Unique("row");
+            f.OnUi(() => f.Hub.AddHistoryItem("text", text, text, "PC (vm)"));
+            f.Hub.BeginInvoke(doubleClickTopRow);
+            Form box = null;
+            AppFixture.WaitFor(() => (box = f.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(b => b.Text == "CK Share"))) != null);
+            Thread.Sleep(1000);
+            f.OnUi(() => box.Close());
+            AppFixture.WaitFor(() => AppFixture.XClipboard() == text);
+            Thread.Sleep(1000);
+            Assert.True(f.UiThread.IsAlive);
 
             f.OnUi(() => ClickButton("Clear"));
             Assert.Empty(f.History());
