@@ -99,12 +99,17 @@ namespace BriveVio.Tests
             return OnUi(() => Field<Label>(Hub, label).Text);
         }
 
-        /// <summary>Waits for the Settings dialog that the UI thread shows modally.</summary>
+        /// <summary>Waits for a form, such as a dialog, that the UI thread shows modally.</summary>
+        public Form WaitForForm(Func<Form, bool> match)
+        {
+            Form form = null;
+            WaitFor(() => (form = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(match))) != null);
+            return form;
+        }
+
         public SettingsDialog WaitForSettings()
         {
-            SettingsDialog dialog = null;
-            WaitFor(() => (dialog = OnUi(() => Application.OpenForms.OfType<SettingsDialog>().FirstOrDefault())) != null);
-            return dialog;
+            return (SettingsDialog)WaitForForm(form => form is SettingsDialog);
         }
 
         public void Press(Form dialog, string button)

@@ -219,8 +219,7 @@ namespace BriveVio.Tests
             string text = Unique("row");
             f.OnUi(() => f.Hub.AddHistoryItem("text", text, text, "PC (vm)"));
             f.Hub.BeginInvoke(doubleClickTopRow);
-            Form box = null;
-            AppFixture.WaitFor(() => (box = f.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(b => b.Text == "CK Share"))) != null);
+            Form box = f.WaitForForm(form => form.Text == "CK Share");
             Thread.Sleep(1000);
             f.OnUi(() => box.Close());
             AppFixture.WaitFor(() => AppFixture.XClipboard() == text);
