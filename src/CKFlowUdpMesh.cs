@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Drawing;
 using System.Windows.Forms;
@@ -63,7 +65,7 @@ namespace BriveVio
                 };
                 _beaconThread.Start();
             }
-            catch (Exception) { }
+            catch (Exception) { Stop(); }
         }
 
         public void Stop()
@@ -106,7 +108,11 @@ namespace BriveVio
 
             try
             {
-                byte[] buffer = packet.Serialize();
+                // The packet goes out with its room tag after it.
+                byte[] body = packet.Serialize();
+                byte[] buffer = new byte[body.Length + 32];
+                Buffer.BlockCopy(body, 0, buffer, 0, body.Length);
+                Buffer.BlockCopy(RoomTag(buffer, body.Length), 0, buffer, body.Length, 32);
                 if (target != null)
                 {
                     _udpSender.Send(buffer, buffer.Length, target);
@@ -145,12 +151,20 @@ namespace BriveVio
         private void ListenLoop()
         {
             IPEndPoint remoteEp = new IPEndPoint(IPAddress.Any, 0);
-            while (_isRunning && _udpListener != null)
+            // A thread of an earlier Start ends once a later Start has replaced it.
+            while (_isRunning && _udpListener != null && Thread.CurrentThread == _listenThread)
             {
                 try
                 {
                     byte[] buf = _udpListener.Receive(ref remoteEp);
-                    if (buf == null || buf.Length == 0) continue;
+                    if (buf == null || buf.Length <= 32) continue;
+
+                    // Only a packet that ends in this room's tag is heard. FlowPacket reads the
+                    // packet before the tag and ignores the bytes after it.
+                    byte[] tag = RoomTag(buf, buf.Length - 32);
+                    int diff = 0;
+                    for (int i = 0; i < 32; i++) diff |= tag[i] ^ buf[buf.Length - 32 + i];
+                    if (diff != 0) continue;
 
                     FlowPacket packet = FlowPacket.Deserialize(buf);
                     if (packet == null || string.Equals(packet.MachineName, Environment.MachineName, StringComparison.OrdinalIgnoreCase)) continue;
@@ -188,7 +202,7 @@ namespace BriveVio
 
         private void BeaconLoop()
         {
-            while (_isRunning)
+            while (_isRunning && Thread.CurrentThread == _beaconThread)
             {
                 try
                 {
@@ -216,6 +230,18 @@ namespace BriveVio
                 }
                 catch { }
                 Thread.Sleep(2000);
+            }
+        }
+
+        /// <summary>
+        /// The HMAC-SHA256 of the first count bytes under the room id and access code, so that only
+        /// devices of the same room hear each other.
+        /// </summary>
+        private byte[] RoomTag(byte[] data, int count)
+        {
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_roomId + "\n" + _accessCode)))
+            {
+                return hmac.ComputeHash(data, 0, count);
             }
         }
 

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -245,7 +247,7 @@ namespace BriveVio.Tests
         }
 
         [Fact]
-        public async Task MeshFindsAPeerByHeartbeatSendsToItAndDropsItWhenSilent()
+        public async Task MeshFindsAPeerOfTheRoomByHeartbeatSendsToItAndDropsItWhenSilent()
         {
             // A peer as a mesh is: heartbeats from an unbound sender, a listener on FLOW_PORT at its own address.
             var peerAddress = IPAddress.Parse("127.0.0.2");
@@ -255,14 +257,18 @@ namespace BriveVio.Tests
                 peerListener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 peerListener.Client.Bind(new IPEndPoint(peerAddress, CKFlowUdpMesh.FLOW_PORT));
                 var mesh = new IPEndPoint(IPAddress.Loopback, CKFlowUdpMesh.FLOW_PORT);
-                foreach (string name in new[] { Environment.MachineName, "PEER-PC" })
+                // A heartbeat ends in the HMAC-SHA256 of the packet under the room and its key; one
+                // from another room's key is not heard.
+                foreach (string[] sender in new[] { new[] { Environment.MachineName, AppFixture.Key }, new[] { "STRANGER-PC", "other-key" }, new[] { "PEER-PC", AppFixture.Key } })
                 {
-                    byte[] beat = new FlowPacket { Type = FlowPacketType.Heartbeat, MachineName = name }.Serialize();
+                    byte[] packet = new FlowPacket { Type = FlowPacketType.Heartbeat, MachineName = sender[0] }.Serialize();
+                    byte[] beat = packet.Concat(new HMACSHA256(Encoding.UTF8.GetBytes(AppFixture.Room + "\n" + sender[1])).ComputeHash(packet)).ToArray();
                     peer.Send(beat, beat.Length, mesh);
                 }
                 FlowPeerInfo found;
                 AppFixture.WaitFor(() => f.Mesh.TryGetPeer("PEER-PC", out found));
                 Assert.False(f.Mesh.TryGetPeer(Environment.MachineName, out found));
+                Assert.False(f.Mesh.TryGetPeer("STRANGER-PC", out found));
                 AppFixture.WaitFor(() => f.OnUi(() => f.TrayIcon.Text).Contains("1 LAN"));
 
                 f.Mesh.SendPacketTo("PEER-PC", new FlowPacket { Type = FlowPacketType.KeyPress, VkCode = 65 });
