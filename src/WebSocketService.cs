@@ -24,6 +24,8 @@ namespace BriveVio
         private string deviceId;
 
         private JavaScriptSerializer jsonSerializer;
+        // A WebSocket takes one send at a time, so the join, pings, clips and files queue here.
+        private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
         // Event handlers
         public event Action<string, string> OnClipReceived; // plaintext, sender name
@@ -63,7 +65,10 @@ namespace BriveVio
             // "Disconnected" status just before the new attempt reports "Connecting".
             Disconnect();
             cts = new CancellationTokenSource();
-            Task.Factory.StartNew(() => ConnectLoop(cts.Token), TaskCreationOptions.LongRunning);
+            // The token is taken now: the field may already hold a newer source, or null, when the
+            // task starts.
+            CancellationToken token = cts.Token;
+            Task.Factory.StartNew(() => ConnectLoop(token), TaskCreationOptions.LongRunning);
         }
 
         public void Disconnect()
@@ -111,11 +116,13 @@ namespace BriveVio
                         wsUrl = wsUrl + "/ws/room/" + Uri.EscapeDataString(currentRoomId);
                     }
 
+                    if (ws != null) ws.Dispose();
                     ws = new ClientWebSocket();
                     await ws.ConnectAsync(new Uri(wsUrl), token);
 
                     if (ws.State == WebSocketState.Open)
                     {
+                        IsConnecting = false;
                         // Connected is reported as soon as the socket opens, before the join
                         // packet is sent.
                         if (OnConnectionStatusChanged != null) OnConnectionStatusChanged(true, "Connected • Room: " + currentRoomId);
@@ -141,7 +148,7 @@ namespace BriveVio
                         byte[] joinBuf = Encoding.UTF8.GetBytes(joinJson);
                         // The join packet is the first message on each new socket, and its
                         // deviceId is the one later pings repeat.
-                        await ws.SendAsync(new ArraySegment<byte>(joinBuf), WebSocketMessageType.Text, true, token);
+                        await SendText(joinBuf, token);
 
                         // Start ping and receiver background loops
                         _ = Task.Run(() => HeartbeatLoop(token), token);
@@ -175,13 +182,15 @@ namespace BriveVio
 
         private async Task HeartbeatLoop(CancellationToken token)
         {
-            while (!token.IsCancellationRequested && IsConnected)
+            // Each loop pings its own socket only, and ends once a reconnect has replaced it.
+            ClientWebSocket socket = ws;
+            while (!token.IsCancellationRequested && socket == ws && IsConnected)
             {
                 try
                 {
                     // The delay comes first, so the first ping goes out 20 s after joining.
                     await Task.Delay(20000, token);
-                    if (IsConnected)
+                    if (socket == ws && IsConnected)
                     {
                         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                         var ping = new Dictionary<string, object>
@@ -193,7 +202,7 @@ namespace BriveVio
                         };
                         string pingJson = jsonSerializer.Serialize(ping);
                         byte[] pingBuf = Encoding.UTF8.GetBytes(pingJson);
-                        await ws.SendAsync(new ArraySegment<byte>(pingBuf), WebSocketMessageType.Text, true, token);
+                        await SendText(pingBuf, token);
                     }
                 }
                 catch {}
@@ -411,7 +420,7 @@ namespace BriveVio
                     byte[] buf = Encoding.UTF8.GetBytes(json);
                     // This send is not tied to the connection token, so Disconnect does not cancel
                     // a push already in progress.
-                    await ws.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await SendText(buf, CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
@@ -474,9 +483,25 @@ namespace BriveVio
 
             string json = jsonSerializer.Serialize(pkt);
             byte[] buf = Encoding.UTF8.GetBytes(json);
-            await ws.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, CancellationToken.None);
+            await SendText(buf, CancellationToken.None);
 
             return true;
+        }
+
+        /// <summary>
+        /// Sends one whole text message once the send before it has finished.
+        /// </summary>
+        private async Task SendText(byte[] buf, CancellationToken token)
+        {
+            await sendLock.WaitAsync(token);
+            try
+            {
+                await ws.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, token);
+            }
+            finally
+            {
+                sendLock.Release();
+            }
         }
 
         public static string GetMimeType(string path)
