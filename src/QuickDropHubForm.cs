@@ -491,8 +491,8 @@ namespace BriveVio
 
         /// <summary>
         /// Public, so it can be used from outside the form as well as from drag-drop and the file
-        /// picker. Exceptions from PushFile end up in the status label rather than escaping into
-        /// the async void callers.
+        /// picker. A false result and exceptions from PushFile end up in the status label rather
+        /// than escaping into the async void callers.
         /// </summary>
         public async Task SendFileDirectly(string filePath)
         {
@@ -516,6 +516,11 @@ namespace BriveVio
                     // The full local path is stored so that double-clicking the row can reveal the
                     // sent file in Explorer.
                     AddHistoryItem("file", filePath, fileName + " (Sent)", "This PC");
+                }
+                else
+                {
+                    lblSendStatus.Text = "❌ Send failed: '" + fileName + "' was not sent.";
+                    lblSendStatus.ForeColor = Color.FromArgb(248, 113, 113);
                 }
             }
             catch (Exception ex)

@@ -149,7 +149,7 @@ namespace BriveVio.Tests
         }
 
         [Fact]
-        public async Task HubSendsAFileAndRefusesOneOver15MB()
+        public async Task HubSendsAFileAndShowsWhyOneOver15MBOrGoneFails()
         {
             string path = Path.Combine(Path.GetTempPath(), Unique("send") + ".bin");
             byte[] bytes = Guid.NewGuid().ToByteArray();
@@ -165,6 +165,11 @@ namespace BriveVio.Tests
             using (FileStream stream = File.Create(big)) stream.SetLength(15 * 1024 * 1024 + 1);
             await f.OnUi(() => f.Hub.SendFileDirectly(big));
             Assert.Equal("❌ Send failed: File size exceeds 15 MB direct transfer limit.", f.Status("lblSendStatus"));
+
+            // A file gone before it is read is not sent, and the label says so.
+            File.Delete(big);
+            await f.OnUi(() => f.Hub.SendFileDirectly(big));
+            Assert.StartsWith("❌ Send failed", f.Status("lblSendStatus"));
         }
 
         [Fact]
