@@ -112,7 +112,7 @@ namespace BriveVio
                 byte[] body = packet.Serialize();
                 byte[] buffer = new byte[body.Length + 32];
                 Buffer.BlockCopy(body, 0, buffer, 0, body.Length);
-                Buffer.BlockCopy(RoomTag(buffer, body.Length), 0, buffer, body.Length, 32);
+                Buffer.BlockCopy(RoomTag(body, body.Length), 0, buffer, body.Length, 32);
                 if (target != null)
                 {
                     _udpSender.Send(buffer, buffer.Length, target);
