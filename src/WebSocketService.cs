@@ -129,14 +129,13 @@ namespace BriveVio
 
                         // Send join packet
                         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                        string machineName = Environment.MachineName;
                         var pkt = new Dictionary<string, object>
                         {
                             { "type", "JOIN_ROOM" },
                             { "roomId", currentRoomId },
                             { "device", new Dictionary<string, object> {
                                 { "deviceId", deviceId },
-                                { "deviceName", "PC (" + machineName + ")" },
+                                { "deviceName", "PC (" + Environment.MachineName + ")" },
                                 { "os", "windows" },
                                 { "clientType", "desktop-native" },
                                 { "joinedAt", now },
@@ -393,7 +392,6 @@ namespace BriveVio
                     var enc = NativeCrypto.Encrypt(plaintext, currentAccessCode);
                     long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     string clipId = "clip_pc_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                    string machineName = Environment.MachineName;
 
                     var pkt = new Dictionary<string, object>
                     {
@@ -402,7 +400,7 @@ namespace BriveVio
                         { "metadata", new Dictionary<string, object> {
                             { "id", clipId },
                             { "senderDeviceId", deviceId },
-                            { "senderDeviceName", "PC (" + machineName + ")" },
+                            { "senderDeviceName", "PC (" + Environment.MachineName + ")" },
                             { "senderOs", "windows" },
                             { "timestamp", now },
                             { "type", "text" },
@@ -456,7 +454,6 @@ namespace BriveVio
             var enc = NativeCrypto.Encrypt(dataUri, currentAccessCode);
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             string fileId = "file_pc_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string machineName = Environment.MachineName;
 
             var pkt = new Dictionary<string, object>
             {
@@ -465,7 +462,7 @@ namespace BriveVio
                 { "metadata", new Dictionary<string, object> {
                     { "id", fileId },
                     { "senderDeviceId", deviceId },
-                    { "senderDeviceName", "PC (" + machineName + ")" },
+                    { "senderDeviceName", "PC (" + Environment.MachineName + ")" },
                     { "senderOs", "windows" },
                     { "timestamp", now },
                     { "type", mimeType.StartsWith("image/") ? "image" : "file" },
