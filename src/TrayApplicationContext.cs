@@ -30,7 +30,7 @@ namespace BriveVio
             this.hubForm = new QuickDropHubForm(wsService, config, OpenSettings);
             // The hub's handlers BeginInvoke from the services' threads, so its handle must exist
             // before the first connection event, even while the hub has never been shown.
-            IntPtr hubHandle = hubForm.Handle;
+            _ = hubForm.Handle;
 
             this.pauseItem = new ToolStripMenuItem("Pause Sync", null, (s, e) => TogglePause());
             pauseItem.Checked = config.PauseSync;
