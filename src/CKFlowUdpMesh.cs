@@ -13,6 +13,8 @@ namespace BriveVio
     public class CKFlowUdpMesh : IDisposable
     {
         public const int FLOW_PORT = 52815;
+        // The HMAC-SHA256 room tag at the end of every packet.
+        private const int ROOM_TAG_LENGTH = 32;
         
         private UdpClient _udpListener;
         private UdpClient _udpSender;
@@ -110,9 +112,9 @@ namespace BriveVio
             {
                 // The packet goes out with its room tag after it.
                 byte[] body = packet.Serialize();
-                byte[] buffer = new byte[body.Length + 32];
+                byte[] buffer = new byte[body.Length + ROOM_TAG_LENGTH];
                 Buffer.BlockCopy(body, 0, buffer, 0, body.Length);
-                Buffer.BlockCopy(RoomTag(body, body.Length), 0, buffer, body.Length, 32);
+                Buffer.BlockCopy(RoomTag(body, body.Length), 0, buffer, body.Length, ROOM_TAG_LENGTH);
                 if (target != null)
                 {
                     _udpSender.Send(buffer, buffer.Length, target);
@@ -157,13 +159,13 @@ namespace BriveVio
                 try
                 {
                     byte[] buf = _udpListener.Receive(ref remoteEp);
-                    if (buf == null || buf.Length <= 32) continue;
+                    if (buf == null || buf.Length <= ROOM_TAG_LENGTH) continue;
 
                     // Only a packet that ends in this room's tag is heard. FlowPacket reads the
                     // packet before the tag and ignores the bytes after it.
-                    byte[] tag = RoomTag(buf, buf.Length - 32);
+                    byte[] tag = RoomTag(buf, buf.Length - ROOM_TAG_LENGTH);
                     int diff = 0;
-                    for (int i = 0; i < 32; i++) diff |= tag[i] ^ buf[buf.Length - 32 + i];
+                    for (int i = 0; i < ROOM_TAG_LENGTH; i++) diff |= tag[i] ^ buf[buf.Length - ROOM_TAG_LENGTH + i];
                     if (diff != 0) continue;
 
                     FlowPacket packet = FlowPacket.Deserialize(buf);
